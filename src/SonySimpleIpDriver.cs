@@ -138,18 +138,16 @@ namespace RenvaLio
         public async Task SetAudioLevelAsync(int level)
         {
             ClassLogger.Debug("[{Device}]: Sending Audio Level Command to set to {Level}", this, level);
+            if (level < 0)
+                level = 0;
+            if (level > 100)
+                level = 100;
+
             if (AudioLevel == level)
             {
                 ClassLogger.Debug("[{Device}]: Audio Level is already set to {Level}. No command sent", this, level);
                 return;
             }
-
-            // Clamping happens after the equality check, so a request of 150 while at 100 still
-            // sends a command for 100.
-            if (level < 0)
-                level = 0;
-            if (level > 100)
-                level = 100;
 
             var result =
                 await SendMessageWithResponse(

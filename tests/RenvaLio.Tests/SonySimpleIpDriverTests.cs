@@ -102,7 +102,7 @@ namespace RenvaLio.Tests
         }
 
         [Fact]
-        public async Task VolumeIsClampedAndFollowsTheNotification()
+        public async Task VolumeIsClampedBeforeItIsComparedAndFollowsTheNotification()
         {
             var levels = new List<int>();
             _driver.DestinationAudioFunctionsChanged += (_, args) => levels.Add(args.AudioLevel);
@@ -112,6 +112,10 @@ namespace RenvaLio.Tests
             Assert.Equal(100, _driver.AudioLevel);
             Assert.Equal(new[] { 40, 100 }, levels);
             Assert.Contains("*SNVOLU0000000000000100\n", Received);
+
+            _fromDisplay.Clear();
+            Assert.True(_driver.SetAudioLevelAsync(150).IsCompletedSuccessfully);
+            Assert.Empty(_fromDisplay);
         }
 
         [Fact]
