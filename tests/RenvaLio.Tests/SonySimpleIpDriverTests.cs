@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Dorrorel_Core.Interfaces.Destinations;
-using RenvaLio;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
