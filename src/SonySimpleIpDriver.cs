@@ -616,22 +616,24 @@ namespace RenvaLio
                 var patternForPictureMuteStatus = PICTURE_MUTE_STATUS;
                 var patternForVolumeStatus = VOLUME_STATUS;
                 
-                // Every pattern is run against the same chunk. A notification split across two
-                // chunks has no trailing "\n" in the first chunk and is not matched.
-                var powerStatus = Regex.Matches(dataReceived.String, patternForPowerStatus, regexExpression);
+                // Every pattern is run against the buffer: the text kept from earlier chunks, then
+                // this chunk. A notification split across two chunks is matched once its "\n" comes.
+                _buffer.Append(dataReceived.String);
+                var received = _buffer.ToString();
+                var powerStatus = Regex.Matches(received, patternForPowerStatus, regexExpression);
                 if (powerStatus.Count > 0)
                 {
                     ProcessPowerStatus(powerStatus);
                 }
 
-                var inputStatus = Regex.Matches(dataReceived.String, patternForInputStatus, regexExpression);
+                var inputStatus = Regex.Matches(received, patternForInputStatus, regexExpression);
                 if (inputStatus.Count > 0)
                 {
                     ProcessInputStatus(inputStatus);
                 }
 
-                var audioMute = Regex.Matches(dataReceived.String, patternForAudioMuteStatus, regexExpression);
-                var volumeLevel = Regex.Matches(dataReceived.String, patternForVolumeStatus, regexExpression);
+                var audioMute = Regex.Matches(received, patternForAudioMuteStatus, regexExpression);
+                var volumeLevel = Regex.Matches(received, patternForVolumeStatus, regexExpression);
                 // Mute and volume are handled together so that a single audio change event covers
                 // both.
                 if (audioMute.Count > 0 || volumeLevel.Count > 0)
@@ -639,14 +641,19 @@ namespace RenvaLio
                     ProcessAudioStatus(audioMute,volumeLevel);
                 }
 
-                var pictureMute = Regex.Matches(dataReceived.String, patternForPictureMuteStatus, regexExpression);
+                var pictureMute = Regex.Matches(received, patternForPictureMuteStatus, regexExpression);
                 if (pictureMute.Count > 0)
                 {
                     ProcessPictureMuteStatus(pictureMute);
                 }
 
 
+                // Only the text after the last "\n", an unfinished notification, stays for the next
+                // chunk; the reset buffer timer clears it if no more data comes within 5 seconds.
                 _buffer.Clear();
+                _buffer.Append(received.Substring(received.LastIndexOf('\n') + 1));
+                _resetBufferTimer.Stop();
+                _resetBufferTimer.Start();
             }
         }      
         #region Destination Control Methods
@@ -754,7 +761,7 @@ namespace RenvaLio
                 // race it against the acknowledgement.
                 var tokenSource = new CancellationTokenSource(responseTimeout);
                 var timeout = new TaskCompletionSource<bool>();
-                tokenSource.Token
+                var timeoutRegistration = tokenSource.Token
                     .Register(() => timeout.SetResult(true));
 
                 void MonitorResponse(object sender, MessageResponse response)
@@ -784,6 +791,9 @@ namespace RenvaLio
                 }
                 catch (Exception ex)
                 {
+                    AckFunctionReceived -= MonitorResponse;
+                    timeoutRegistration.Dispose();
+                    tokenSource.Dispose();
                     if (_cancelActivities.IsCancellationRequested)
                         return false;
                     ClassLogger.Debug("[{Device}]: Error while sending message {Error}", this, ex.Message);
@@ -793,6 +803,10 @@ namespace RenvaLio
                 // The sequence is to subscribe first, then send, then wait. Subscribing before the
                 // send means an echo that arrives immediately is still seen.
                 messageReturned = await Task.WhenAny(messageTask, timeout.Task);
+                // Whatever the outcome, the handler and the timeout are no longer needed.
+                AckFunctionReceived -= MonitorResponse;
+                timeoutRegistration.Dispose();
+                tokenSource.Dispose();
 
                 //We need to be connected still
                 if (!_registered)

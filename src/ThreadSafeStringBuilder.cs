@@ -19,6 +19,18 @@ namespace RenvaLio
             }
         }
 
+        public void Append(string value)
+        {
+            lock (_lock)
+                _builder.Append(value);
+        }
+
+        public override string ToString()
+        {
+            lock (_lock)
+                return _builder.ToString();
+        }
+
         public void Clear()
         {
             lock (_lock)
