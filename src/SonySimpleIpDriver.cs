@@ -30,13 +30,12 @@ namespace RenvaLio
         private const string VIDEO_MUTE_OFF_MESSAGE = "*SCPMUT0000000000000000\n";
 
         #endregion
-        #region Command Strings
+        #region Fields
         private DestinationInputs _activeInput;
         private DestinationPowerState _powerState;
         private bool _videoIsMuted;
         private ILogger _classLogger = Log.Logger.ForContext<SonySimpleIpDriver>();
 
-        // ReSharper restore UnusedType.Local
         /// <summary>
         ///     Receive buffer to hold incoming data. Cleared by the reset buffer timer after 5 seconds
         /// </summary>
@@ -51,7 +50,6 @@ namespace RenvaLio
         private const string PICTURE_MUTE_STATUS = "\\*SNPMUT(.*)(?=\n)";
 
 
-        // ReSharper disable UnusedType.Local
         /// <summary>
         /// List of regular expressions to identify our various messages
         /// </summary>
@@ -78,9 +76,6 @@ namespace RenvaLio
         /// </summary>
         private readonly SemaphoreSlim _messageInProgress = new SemaphoreSlim(1, 1);
 
-        // ReSharper restore UnusedField.Compiler
-        // ReSharper restore UnusedField.Compiler
-        // ReSharper restore UnusedField.Compiler
         /// <summary>
         ///     Can be used to cancel any operations underway
         /// </summary>
