@@ -603,32 +603,24 @@ namespace RenvaLio
                 ClassLogger.Debug("[{Device}]: Received [{MessageLength}] bytes", this, dataReceived.String.Length);
                 ClassLogger.Verbose("-->[{MessageToProcess}]", dataReceived.String);
 
-                var regexExpression = RegexOptions.Multiline;
-
-                var patternForPowerStatus = POWER_STATUS;
-                var patternForInputStatus = INPUT_STATUS;
-                var patternForAudioMuteStatus = AUDIO_MUTE_STATUS;
-                var patternForPictureMuteStatus = PICTURE_MUTE_STATUS;
-                var patternForVolumeStatus = VOLUME_STATUS;
-                
                 // Every pattern is run against the buffer: the text kept from earlier chunks, then
                 // this chunk. A notification split across two chunks is matched once its "\n" comes.
                 _buffer.Append(dataReceived.String);
                 var received = _buffer.ToString();
-                var powerStatus = Regex.Matches(received, patternForPowerStatus, regexExpression);
+                var powerStatus = Regex.Matches(received, POWER_STATUS, RegexOptions.Multiline);
                 if (powerStatus.Count > 0)
                 {
                     ProcessPowerStatus(powerStatus);
                 }
 
-                var inputStatus = Regex.Matches(received, patternForInputStatus, regexExpression);
+                var inputStatus = Regex.Matches(received, INPUT_STATUS, RegexOptions.Multiline);
                 if (inputStatus.Count > 0)
                 {
                     ProcessInputStatus(inputStatus);
                 }
 
-                var audioMute = Regex.Matches(received, patternForAudioMuteStatus, regexExpression);
-                var volumeLevel = Regex.Matches(received, patternForVolumeStatus, regexExpression);
+                var audioMute = Regex.Matches(received, AUDIO_MUTE_STATUS, RegexOptions.Multiline);
+                var volumeLevel = Regex.Matches(received, VOLUME_STATUS, RegexOptions.Multiline);
                 // Mute and volume are handled together so that a single audio change event covers
                 // both.
                 if (audioMute.Count > 0 || volumeLevel.Count > 0)
@@ -636,7 +628,7 @@ namespace RenvaLio
                     ProcessAudioStatus(audioMute,volumeLevel);
                 }
 
-                var pictureMute = Regex.Matches(received, patternForPictureMuteStatus, regexExpression);
+                var pictureMute = Regex.Matches(received, PICTURE_MUTE_STATUS, RegexOptions.Multiline);
                 if (pictureMute.Count > 0)
                 {
                     ProcessPictureMuteStatus(pictureMute);
@@ -777,7 +769,6 @@ namespace RenvaLio
                 AckFunctionReceived += MonitorResponse;
 
                 var messageTask = getMessageTask.Task;
-                Task<bool> messageReturned;
 
                 try
                 {
@@ -797,7 +788,7 @@ namespace RenvaLio
 
                 // The sequence is to subscribe first, then send, then wait. Subscribing before the
                 // send means an echo that arrives immediately is still seen.
-                messageReturned = await Task.WhenAny(messageTask, timeout.Task);
+                var messageReturned = await Task.WhenAny(messageTask, timeout.Task);
                 // Whatever the outcome, the handler and the timeout are no longer needed.
                 AckFunctionReceived -= MonitorResponse;
                 timeoutRegistration.Dispose();
