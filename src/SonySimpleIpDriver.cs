@@ -306,9 +306,9 @@ namespace RenvaLio
             {
                 // When one chunk holds several notifications of a type, only the last one is used,
                 // because it reflects the newest state.
-                var lastMessageReceived = audioMutedCount - 1;
-                var completeMessage = audioMuteStatus[lastMessageReceived].Value;
-                var stateMessage = audioMuteStatus[lastMessageReceived].Groups[1].Value;
+                var lastIndex = audioMutedCount - 1;
+                var completeMessage = audioMuteStatus[lastIndex].Value;
+                var stateMessage = audioMuteStatus[lastIndex].Groups[1].Value;
                 switch (stateMessage)
                 {
                     case "0000000000000000":
